@@ -11,6 +11,6 @@ public interface IUploadProgressService
     /// Changes an entry in place through a callback.
     /// </summary>
     void Update(string uploadId, Action<UploadProgressInfo> updater);
-    UploadProgressInfo Get(string uploadId);
+    UploadProgressInfo? Get(string uploadId);
     void Remove(string uploadId);
 }
