@@ -1,13 +1,18 @@
 namespace CoreUpload.Models;
 
-// ===== S3 multipart =====
-
-public class S3CreateRequest
+/// <summary>
+/// The file a cloud upload is created for; validated before the signer is called.
+/// </summary>
+public class CloudCreateRequest
 {
     public string FileName { get; set; } = string.Empty;
     public long FileSize { get; set; }
     public string? ContentType { get; set; }
 }
+
+// ===== S3 multipart =====
+
+public class S3CreateRequest : CloudCreateRequest { }
 
 public class S3CreateResult
 {
@@ -66,12 +71,7 @@ public class S3AbortRequest
 
 // ===== Azure Blob block list =====
 
-public class AzureCreateRequest
-{
-    public string FileName { get; set; } = string.Empty;
-    public long FileSize { get; set; }
-    public string? ContentType { get; set; }
-}
+public class AzureCreateRequest : CloudCreateRequest { }
 
 public class AzureCreateResult
 {
@@ -92,12 +92,7 @@ public class AzureAbortRequest
 
 // ===== Google Cloud Storage resumable =====
 
-public class GcsCreateRequest
-{
-    public string FileName { get; set; } = string.Empty;
-    public long FileSize { get; set; }
-    public string? ContentType { get; set; }
-}
+public class GcsCreateRequest : CloudCreateRequest { }
 
 public class GcsCreateResult
 {
