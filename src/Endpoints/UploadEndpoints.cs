@@ -210,7 +210,10 @@ public static class UploadEndpoints
             {
                 var (output, outputContentType) = await transformer.TransformAsync(stream, query, info.ContentType);
                 if (output is not null)
+                {
+                    await stream.DisposeAsync();
                     return Results.Bytes(output, outputContentType ?? info.ContentType ?? "application/octet-stream");
+                }
             }
 
             return Results.Stream(stream, info.ContentType ?? "application/octet-stream", info.FileName);
@@ -819,7 +822,12 @@ public static class UploadEndpoints
                 try
                 {
                     await using var fs = storage.OpenForRead(id);
-                    await uploadService.UploadFileAsync(fs, meta.FileName ?? "upload.bin", meta.UploadLength, meta.ContentType, ct);
+                    var result = await uploadService.UploadFileAsync(fs, meta.FileName ?? "upload.bin", meta.UploadLength, meta.ContentType, ct);
+                    if (!result.Success)
+                    {
+                        ctx.Response.Headers["Tus-Resumable"] = "1.0.0";
+                        return Results.Text(result.ErrorMessage, contentType: null, statusCode: StatusCodes.Status400BadRequest);
+                    }
                 }
                 finally
                 {

@@ -3,8 +3,10 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using CoreUpload.Configuration;
 using CoreUpload.Models;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 
 namespace CoreUpload.Tests;
 
@@ -86,6 +88,13 @@ public class ImportTusCleanupTests
         string otherUrl = (await client.SendAsync(other)).Headers.Location!.ToString();
         await client.SendAsync(Tus(HttpMethod.Delete, otherUrl));
 
+        // The host lowers the size limit while an upload is in flight: the last PATCH must not report success.
+        var late = Tus(HttpMethod.Post, $"{Api}/tus");
+        late.Headers.Add("Upload-Length", "11");
+        string lateUrl = (await client.SendAsync(late)).Headers.Location!.ToString();
+        app.Services.GetRequiredService<IOptions<CoreUploadOptions>>().Value.MaxFileSizeBytes = 5;
+        var refused = await client.SendAsync(Tus(HttpMethod.Patch, lateUrl, "hello world"));
+
         Assert.Equal(HttpStatusCode.Created, created.StatusCode);
         Assert.Equal(460, (int)corruptResponse.StatusCode);
         Assert.Equal("0", head.Headers.GetValues("Upload-Offset").Single());
@@ -93,6 +102,8 @@ public class ImportTusCleanupTests
         Assert.Equal("11", last.Headers.GetValues("Upload-Offset").Single());
         Assert.Equal("t.txt", stored.GetProperty("name").GetString());
         Assert.Equal(HttpStatusCode.NotFound, (await client.SendAsync(Tus(HttpMethod.Head, otherUrl))).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+        Assert.Contains("maximum size", await refused.Content.ReadAsStringAsync());
     }
 
     [Fact]
