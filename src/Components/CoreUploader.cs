@@ -86,15 +86,15 @@ public class CoreUploader : ComponentBase, IAsyncDisposable
     /// </summary>
     private DotNetObjectReference<CoreUploader>? _selfRef;
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "div");
-        __builder.AddAttribute(1, "class", CssClass);
-        __builder.AddAttribute(2, "id", ElementId);
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", CssClass);
+        builder.AddAttribute(2, "id", ElementId);
         // The reference is only valid after render, which is why JS setup waits for
         // OnAfterRenderAsync.
-        __builder.AddElementReferenceCapture(3, (__value) => { _element = __value; });
-        __builder.CloseElement();
+        builder.AddElementReferenceCapture(3, element => { _element = element; });
+        builder.CloseElement();
     }
 
     // ---------------- Render parameters ----------------
