@@ -203,7 +203,7 @@ public static class UploadEndpoints
             var stream = await uploadService.OpenFileAsync(fileGuid);
 
             // On-the-fly image transformation (optional provider).
-            var transformer = http.RequestServices.GetService(typeof(IImageTransformer)) as IImageTransformer;
+            var transformer = http.RequestServices.GetService<IImageTransformer>();
             var query = http.Request.Query;
             bool wantsTransform = ImageTransformRequest.HasTransformParams(query);
             if (transformer != null && wantsTransform && IsRasterImage(info.ContentType, info.FileName))
