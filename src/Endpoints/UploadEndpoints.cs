@@ -273,11 +273,11 @@ public static class UploadEndpoints
         group.MapPost("/s3/create", async (HttpContext http, S3CreateRequest request, IServiceProvider sp, IUploadService uploadService, CancellationToken ct) =>
         {
             if (!await AuthorizeSigning(http, "s3/create"))
-                return Results.Json(UploadResult.Error("Not authorized to request a signature."), statusCode: 403);
+                return Results.Json(UploadResult.Error("Not authorized to request a signature."), statusCode: StatusCodes.Status403Forbidden);
             var signer = sp.GetService<IS3Signer>();
             if (signer == null)
             {
-                return Results.Json(UploadResult.Error("S3 signer not registered. Call services.AddSingleton<IS3Signer, ...> at startup."), statusCode: 501);
+                return Results.Json(UploadResult.Error("S3 signer not registered. Call services.AddSingleton<IS3Signer, ...> at startup."), statusCode: StatusCodes.Status501NotImplemented);
             }
             if (string.IsNullOrEmpty(request.FileName))
             {
@@ -297,23 +297,23 @@ public static class UploadEndpoints
             }
             catch (Exception ex)
             {
-                return Results.Json(OperationFailed(ex, "Upload operation"), statusCode: 500);
+                return Results.Json(OperationFailed(ex, "Upload operation"), statusCode: StatusCodes.Status500InternalServerError);
             }
         });
 
         group.MapPost("/s3/sign", async (HttpContext http, S3SignRequest request, IServiceProvider sp, CancellationToken ct) =>
         {
             if (!await AuthorizeSigning(http, "s3/sign"))
-                return Results.Json(UploadResult.Error("Not authorized to request a signature."), statusCode: 403);
+                return Results.Json(UploadResult.Error("Not authorized to request a signature."), statusCode: StatusCodes.Status403Forbidden);
             string uploadId = request.UploadId, key = request.Key;
             if (!TryValidateCloudSession(http, ref uploadId, ref key, out _))
-                return Results.Json(UploadResult.Error("A valid upload session token is required."), statusCode: 403);
+                return Results.Json(UploadResult.Error("A valid upload session token is required."), statusCode: StatusCodes.Status403Forbidden);
             request.UploadId = uploadId;
             request.Key = key;
             var signer = sp.GetService<IS3Signer>();
             if (signer == null)
             {
-                return Results.Json(UploadResult.Error("S3 signer not registered."), statusCode: 501);
+                return Results.Json(UploadResult.Error("S3 signer not registered."), statusCode: StatusCodes.Status501NotImplemented);
             }
             if (request.PartNumbers is { Length: > 10_000 } or { Length: 0 })
             {
@@ -331,7 +331,7 @@ public static class UploadEndpoints
             }
             catch (Exception ex)
             {
-                return Results.Json(OperationFailed(ex, "Upload operation"), statusCode: 500);
+                return Results.Json(OperationFailed(ex, "Upload operation"), statusCode: StatusCodes.Status500InternalServerError);
             }
         });
 
@@ -339,16 +339,16 @@ public static class UploadEndpoints
         group.MapPost("/s3/list-parts", async (HttpContext http, S3ListPartsRequest request, IServiceProvider sp, CancellationToken ct) =>
         {
             if (!await AuthorizeSigning(http, "s3/list-parts"))
-                return Results.Json(UploadResult.Error("Not authorized to request a signature."), statusCode: 403);
+                return Results.Json(UploadResult.Error("Not authorized to request a signature."), statusCode: StatusCodes.Status403Forbidden);
             string uploadId = request.UploadId, key = request.Key;
             if (!TryValidateCloudSession(http, ref uploadId, ref key, out _))
-                return Results.Json(UploadResult.Error("A valid upload session token is required."), statusCode: 403);
+                return Results.Json(UploadResult.Error("A valid upload session token is required."), statusCode: StatusCodes.Status403Forbidden);
             request.UploadId = uploadId;
             request.Key = key;
             var signer = sp.GetService<IS3Signer>();
             if (signer == null)
             {
-                return Results.Json(UploadResult.Error("S3 signer not registered."), statusCode: 501);
+                return Results.Json(UploadResult.Error("S3 signer not registered."), statusCode: StatusCodes.Status501NotImplemented);
             }
             if (string.IsNullOrEmpty(request.UploadId) || string.IsNullOrEmpty(request.Key))
             {
@@ -379,23 +379,23 @@ public static class UploadEndpoints
             }
             catch (Exception ex)
             {
-                return Results.Json(OperationFailed(ex, "Upload operation"), statusCode: 500);
+                return Results.Json(OperationFailed(ex, "Upload operation"), statusCode: StatusCodes.Status500InternalServerError);
             }
         });
 
         group.MapPost("/s3/complete", async (HttpContext http, S3CompleteRequest request, IServiceProvider sp, CancellationToken ct) =>
         {
             if (!await AuthorizeSigning(http, "s3/complete"))
-                return Results.Json(UploadResult.Error("Not authorized to request a signature."), statusCode: 403);
+                return Results.Json(UploadResult.Error("Not authorized to request a signature."), statusCode: StatusCodes.Status403Forbidden);
             string uploadId = request.UploadId, key = request.Key;
             if (!TryValidateCloudSession(http, ref uploadId, ref key, out _))
-                return Results.Json(UploadResult.Error("A valid upload session token is required."), statusCode: 403);
+                return Results.Json(UploadResult.Error("A valid upload session token is required."), statusCode: StatusCodes.Status403Forbidden);
             request.UploadId = uploadId;
             request.Key = key;
             var signer = sp.GetService<IS3Signer>();
             if (signer == null)
             {
-                return Results.Json(UploadResult.Error("S3 signer not registered."), statusCode: 501);
+                return Results.Json(UploadResult.Error("S3 signer not registered."), statusCode: StatusCodes.Status501NotImplemented);
             }
             if (string.IsNullOrEmpty(request.UploadId) || string.IsNullOrEmpty(request.Key) || request.Parts == null)
             {
@@ -411,23 +411,23 @@ public static class UploadEndpoints
             }
             catch (Exception ex)
             {
-                return Results.Json(OperationFailed(ex, "Upload operation"), statusCode: 500);
+                return Results.Json(OperationFailed(ex, "Upload operation"), statusCode: StatusCodes.Status500InternalServerError);
             }
         });
 
         group.MapPost("/s3/abort", async (HttpContext http, S3AbortRequest request, IServiceProvider sp, CancellationToken ct) =>
         {
             if (!await AuthorizeSigning(http, "s3/abort"))
-                return Results.Json(UploadResult.Error("Not authorized to request a signature."), statusCode: 403);
+                return Results.Json(UploadResult.Error("Not authorized to request a signature."), statusCode: StatusCodes.Status403Forbidden);
             string uploadId = request.UploadId, key = request.Key;
             if (!TryValidateCloudSession(http, ref uploadId, ref key, out _))
-                return Results.Json(UploadResult.Error("A valid upload session token is required."), statusCode: 403);
+                return Results.Json(UploadResult.Error("A valid upload session token is required."), statusCode: StatusCodes.Status403Forbidden);
             request.UploadId = uploadId;
             request.Key = key;
             var signer = sp.GetService<IS3Signer>();
             if (signer == null)
             {
-                return Results.Json(UploadResult.Error("S3 signer not registered."), statusCode: 501);
+                return Results.Json(UploadResult.Error("S3 signer not registered."), statusCode: StatusCodes.Status501NotImplemented);
             }
             if (string.IsNullOrEmpty(request.UploadId) || string.IsNullOrEmpty(request.Key))
             {
@@ -441,7 +441,7 @@ public static class UploadEndpoints
             }
             catch (Exception ex)
             {
-                return Results.Json(OperationFailed(ex, "Upload operation"), statusCode: 500);
+                return Results.Json(OperationFailed(ex, "Upload operation"), statusCode: StatusCodes.Status500InternalServerError);
             }
         });
 
@@ -449,10 +449,10 @@ public static class UploadEndpoints
         group.MapPost("/azure/create", async (HttpContext http, AzureCreateRequest request, IServiceProvider sp, IUploadService uploadService, CancellationToken ct) =>
         {
             if (!await AuthorizeSigning(http, "azure/create"))
-                return Results.Json(UploadResult.Error("Not authorized to request a signature."), statusCode: 403);
+                return Results.Json(UploadResult.Error("Not authorized to request a signature."), statusCode: StatusCodes.Status403Forbidden);
             var signer = sp.GetService<IAzureSigner>();
             if (signer == null)
-                return Results.Json(UploadResult.Error("Azure signer not registered. Call services.AddSingleton<IAzureSigner, ...> at startup."), statusCode: 501);
+                return Results.Json(UploadResult.Error("Azure signer not registered. Call services.AddSingleton<IAzureSigner, ...> at startup."), statusCode: StatusCodes.Status501NotImplemented);
             if (string.IsNullOrEmpty(request.FileName))
                 return Results.BadRequest(UploadResult.Error("Invalid request."));
             var error = uploadService.ValidateFile(request.FileName, request.FileSize, request.ContentType);
@@ -463,41 +463,41 @@ public static class UploadEndpoints
                 var uploadToken = sp.GetService<CloudUploadSessionTokenService>()?.Issue(result.UploadId, string.Empty, request.FileSize);
                 return Results.Ok(new { uploadId = result.UploadId, blobUrl = result.BlobUrl, blockIdPrefix = result.BlockIdPrefix, uploadToken });
             }
-            catch (Exception ex) { return Results.Json(OperationFailed(ex, "Upload operation"), statusCode: 500); }
+            catch (Exception ex) { return Results.Json(OperationFailed(ex, "Upload operation"), statusCode: StatusCodes.Status500InternalServerError); }
         });
 
         group.MapPost("/azure/complete", async (HttpContext http, AzureCompleteRequest request, IServiceProvider sp, CancellationToken ct) =>
         {
             if (!await AuthorizeSigning(http, "azure/complete"))
-                return Results.Json(UploadResult.Error("Not authorized to request a signature."), statusCode: 403);
+                return Results.Json(UploadResult.Error("Not authorized to request a signature."), statusCode: StatusCodes.Status403Forbidden);
             string uploadId = request.UploadId, unused = string.Empty;
             if (!TryValidateCloudSession(http, ref uploadId, ref unused, out _))
-                return Results.Json(UploadResult.Error("A valid upload session token is required."), statusCode: 403);
+                return Results.Json(UploadResult.Error("A valid upload session token is required."), statusCode: StatusCodes.Status403Forbidden);
             request.UploadId = uploadId;
             var signer = sp.GetService<IAzureSigner>();
-            if (signer == null) return Results.Json(UploadResult.Error("Azure signer not registered."), statusCode: 501);
+            if (signer == null) return Results.Json(UploadResult.Error("Azure signer not registered."), statusCode: StatusCodes.Status501NotImplemented);
             if (string.IsNullOrEmpty(request.UploadId)) return Results.BadRequest(UploadResult.Error("Invalid request."));
             try
             {
                 var result = await signer.CompleteUploadAsync(request, ct);
                 return Results.Ok(new { ok = true, fileGuid = result.FileGuid, name = result.FileName, size = result.FileSize, url = result.Location });
             }
-            catch (Exception ex) { return Results.Json(OperationFailed(ex, "Upload operation"), statusCode: 500); }
+            catch (Exception ex) { return Results.Json(OperationFailed(ex, "Upload operation"), statusCode: StatusCodes.Status500InternalServerError); }
         });
 
         group.MapPost("/azure/abort", async (HttpContext http, AzureAbortRequest request, IServiceProvider sp, CancellationToken ct) =>
         {
             if (!await AuthorizeSigning(http, "azure/abort"))
-                return Results.Json(UploadResult.Error("Not authorized to request a signature."), statusCode: 403);
+                return Results.Json(UploadResult.Error("Not authorized to request a signature."), statusCode: StatusCodes.Status403Forbidden);
             string uploadId = request.UploadId, unused = string.Empty;
             if (!TryValidateCloudSession(http, ref uploadId, ref unused, out _))
-                return Results.Json(UploadResult.Error("A valid upload session token is required."), statusCode: 403);
+                return Results.Json(UploadResult.Error("A valid upload session token is required."), statusCode: StatusCodes.Status403Forbidden);
             request.UploadId = uploadId;
             var signer = sp.GetService<IAzureSigner>();
-            if (signer == null) return Results.Json(UploadResult.Error("Azure signer not registered."), statusCode: 501);
+            if (signer == null) return Results.Json(UploadResult.Error("Azure signer not registered."), statusCode: StatusCodes.Status501NotImplemented);
             if (string.IsNullOrEmpty(request.UploadId)) return Results.BadRequest(UploadResult.Error("Invalid request."));
             try { await signer.AbortUploadAsync(request, ct); return Results.Ok(new { ok = true }); }
-            catch (Exception ex) { return Results.Json(OperationFailed(ex, "Upload operation"), statusCode: 500); }
+            catch (Exception ex) { return Results.Json(OperationFailed(ex, "Upload operation"), statusCode: StatusCodes.Status500InternalServerError); }
         });
 
         // ===== Google Cloud Storage resumable cloud parts adapter =====
@@ -505,10 +505,10 @@ public static class UploadEndpoints
         Delegate gcsCreateHandler = async (HttpContext http, GcsCreateRequest request, IServiceProvider sp, IUploadService uploadService, CancellationToken ct) =>
         {
             if (!await AuthorizeSigning(http, "gcs/create"))
-                return Results.Json(UploadResult.Error("Not authorized to request a signature."), statusCode: 403);
+                return Results.Json(UploadResult.Error("Not authorized to request a signature."), statusCode: StatusCodes.Status403Forbidden);
             var signer = sp.GetService<IGcsSigner>();
             if (signer == null)
-                return Results.Json(UploadResult.Error("GCS signer not registered. Call services.AddSingleton<IGcsSigner, ...> at startup."), statusCode: 501);
+                return Results.Json(UploadResult.Error("GCS signer not registered. Call services.AddSingleton<IGcsSigner, ...> at startup."), statusCode: StatusCodes.Status501NotImplemented);
             if (string.IsNullOrEmpty(request.FileName))
                 return Results.BadRequest(UploadResult.Error("Invalid request."));
             var error = uploadService.ValidateFile(request.FileName, request.FileSize, request.ContentType);
@@ -519,7 +519,7 @@ public static class UploadEndpoints
                 var uploadToken = sp.GetService<CloudUploadSessionTokenService>()?.Issue(result.UploadId, result.ObjectName, request.FileSize);
                 return Results.Ok(new { uploadId = result.UploadId, sessionUri = result.SessionUri, objectName = result.ObjectName, uploadToken });
             }
-            catch (Exception ex) { return Results.Json(OperationFailed(ex, "Upload operation"), statusCode: 500); }
+            catch (Exception ex) { return Results.Json(OperationFailed(ex, "Upload operation"), statusCode: StatusCodes.Status500InternalServerError); }
         };
         group.MapPost("/gcs/create", gcsCreateHandler);
         group.MapPost("/gcs/initiate", gcsCreateHandler);
@@ -527,14 +527,14 @@ public static class UploadEndpoints
         group.MapPost("/gcs/sign", async (HttpContext http, GcsSignRequest request, IServiceProvider sp, CancellationToken ct) =>
         {
             if (!await AuthorizeSigning(http, "gcs/sign"))
-                return Results.Json(UploadResult.Error("Not authorized to request a signature."), statusCode: 403);
+                return Results.Json(UploadResult.Error("Not authorized to request a signature."), statusCode: StatusCodes.Status403Forbidden);
             string uploadId = request.UploadId, objectName = request.ObjectName;
             if (!TryValidateCloudSession(http, ref uploadId, ref objectName, out _))
-                return Results.Json(UploadResult.Error("A valid upload session token is required."), statusCode: 403);
+                return Results.Json(UploadResult.Error("A valid upload session token is required."), statusCode: StatusCodes.Status403Forbidden);
             request.UploadId = uploadId;
             request.ObjectName = objectName;
             var signer = sp.GetService<IGcsSigner>();
-            if (signer == null) return Results.Json(UploadResult.Error("GCS signer not registered."), statusCode: 501);
+            if (signer == null) return Results.Json(UploadResult.Error("GCS signer not registered."), statusCode: StatusCodes.Status501NotImplemented);
             if (!IsGcsSessionUri(request.SessionUri))
                 return Results.BadRequest(UploadResult.Error("sessionUri must be an https googleapis.com upload session URI."));
             if (string.IsNullOrEmpty(request.SessionUri))
@@ -544,28 +544,28 @@ public static class UploadEndpoints
                 var result = await signer.SignChunkAsync(request, ct);
                 return Results.Ok(new { url = result.Url });
             }
-            catch (Exception ex) { return Results.Json(OperationFailed(ex, "Upload operation"), statusCode: 500); }
+            catch (Exception ex) { return Results.Json(OperationFailed(ex, "Upload operation"), statusCode: StatusCodes.Status500InternalServerError); }
         });
 
         // Also mounted as /gcs/finalize.
         Delegate gcsCompleteHandler = async (HttpContext http, GcsCompleteRequest request, IServiceProvider sp, CancellationToken ct) =>
         {
             if (!await AuthorizeSigning(http, "gcs/complete"))
-                return Results.Json(UploadResult.Error("Not authorized to request a signature."), statusCode: 403);
+                return Results.Json(UploadResult.Error("Not authorized to request a signature."), statusCode: StatusCodes.Status403Forbidden);
             string uploadId = request.UploadId, objectName = request.ObjectName;
             if (!TryValidateCloudSession(http, ref uploadId, ref objectName, out _))
-                return Results.Json(UploadResult.Error("A valid upload session token is required."), statusCode: 403);
+                return Results.Json(UploadResult.Error("A valid upload session token is required."), statusCode: StatusCodes.Status403Forbidden);
             request.UploadId = uploadId;
             request.ObjectName = objectName;
             var signer = sp.GetService<IGcsSigner>();
-            if (signer == null) return Results.Json(UploadResult.Error("GCS signer not registered."), statusCode: 501);
+            if (signer == null) return Results.Json(UploadResult.Error("GCS signer not registered."), statusCode: StatusCodes.Status501NotImplemented);
             if (string.IsNullOrEmpty(request.UploadId)) return Results.BadRequest(UploadResult.Error("Invalid request."));
             try
             {
                 var result = await signer.CompleteUploadAsync(request, ct);
                 return Results.Ok(new { ok = true, fileGuid = result.FileGuid, name = result.FileName, size = result.FileSize, url = result.Location });
             }
-            catch (Exception ex) { return Results.Json(OperationFailed(ex, "Upload operation"), statusCode: 500); }
+            catch (Exception ex) { return Results.Json(OperationFailed(ex, "Upload operation"), statusCode: StatusCodes.Status500InternalServerError); }
         };
         group.MapPost("/gcs/complete", gcsCompleteHandler);
         group.MapPost("/gcs/finalize", gcsCompleteHandler);
@@ -573,16 +573,16 @@ public static class UploadEndpoints
         group.MapPost("/gcs/abort", async (HttpContext http, GcsAbortRequest request, IServiceProvider sp, CancellationToken ct) =>
         {
             if (!await AuthorizeSigning(http, "gcs/abort"))
-                return Results.Json(UploadResult.Error("Not authorized to request a signature."), statusCode: 403);
+                return Results.Json(UploadResult.Error("Not authorized to request a signature."), statusCode: StatusCodes.Status403Forbidden);
             string uploadId = request.UploadId, unused = string.Empty;
             if (!TryValidateCloudSession(http, ref uploadId, ref unused, out _))
-                return Results.Json(UploadResult.Error("A valid upload session token is required."), statusCode: 403);
+                return Results.Json(UploadResult.Error("A valid upload session token is required."), statusCode: StatusCodes.Status403Forbidden);
             request.UploadId = uploadId;
             var signer = sp.GetService<IGcsSigner>();
-            if (signer == null) return Results.Json(UploadResult.Error("GCS signer not registered."), statusCode: 501);
+            if (signer == null) return Results.Json(UploadResult.Error("GCS signer not registered."), statusCode: StatusCodes.Status501NotImplemented);
             if (string.IsNullOrEmpty(request.UploadId)) return Results.BadRequest(UploadResult.Error("Invalid request."));
             try { await signer.AbortUploadAsync(request, ct); return Results.Ok(new { ok = true }); }
-            catch (Exception ex) { return Results.Json(OperationFailed(ex, "Upload operation"), statusCode: 500); }
+            catch (Exception ex) { return Results.Json(OperationFailed(ex, "Upload operation"), statusCode: StatusCodes.Status500InternalServerError); }
         });
 
         group.MapPost("/import-url", async (UrlImportRequest req, HttpContext ctx,
@@ -612,7 +612,7 @@ public static class UploadEndpoints
                     }
                 }
 
-                ctx.Response.StatusCode = 200;
+                ctx.Response.StatusCode = StatusCodes.Status200OK;
                 ctx.Response.ContentType = "application/x-ndjson";
                 ctx.Response.Headers["Cache-Control"] = "no-store";
                 ctx.Response.Headers["X-Content-Type-Options"] = "nosniff";
@@ -698,7 +698,7 @@ public static class UploadEndpoints
             }
             catch (Exception ex)
             {
-                return Results.Json(OperationFailed(ex, "Upload operation"), statusCode: 500);
+                return Results.Json(OperationFailed(ex, "Upload operation"), statusCode: StatusCodes.Status500InternalServerError);
             }
         });
 
